@@ -1,6 +1,4 @@
 using System.Xml;
-using Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.PdbManagement.Exceptions;
-using Beltarex.Intercept.SEManager.PerfLogger;
 
 namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.PdbManagement
 {

@@ -284,7 +284,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
             info.rootNode.Add("aspect", "applicationfailure");
 
             XmlNodeList funcList = this.aspectsDefinition.SelectNodes("//methods/method[members/member[@type = 'externalResource']]/signature");
-            info.rootNode.Add("externalResources", AspectResolver.Aspect.GetExternalResources(this.CurrentEvent, funcList));
+            info.rootNode.Add("externalResources", ResourceMoniker.GetExternalResources(this.CurrentEvent, funcList));
 
             this.SetDescription(info);
 

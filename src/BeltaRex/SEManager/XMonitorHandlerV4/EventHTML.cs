@@ -70,7 +70,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 		public string AliasPath
 		{
 			get{ return aliasPath; }
-			set{ aliasPath = value; }
+			set{ aliasPath = value; aliasConfig = null; _alias = new Alias( AliasConfig ); }
 		}
 		public string PluginPath
 		{

@@ -89,7 +89,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.Aliasing
 			if ( aliasEntity.ParametersFrom[paramNumber]!=null && aliasEntity.ParametersFrom[paramNumber].Length>0 )
 			{
 				string[] names = aliasEntity.ParametersFrom[paramNumber].Split('|');
-				_stackPoint = stackPoint.ParentNode.ParentNode.SelectSingleNode( "events/event/stack/stackPoint[namespace='" + names[0] +"' and class='"+ names[1] +"' and method='"+names[2] +"']" );
+				_stackPoint = stackPoint.ParentNode.ParentNode.ParentNode.ParentNode.SelectSingleNode( "events/event/stack/stackPoint[namespace='" + names[0] +"' and class='"+ names[1] +"' and method='"+names[2] +"']" );
 			}
 
 			if ( _stackPoint!=null )

@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Specialized;
 using System.IO;
-using Beltarex.Intercept.SEManager.CustomHandlers.XMonitor;
+using System.Xml;
+using Handler = Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.XMonitorHandler;
 
 namespace XMonitorHandler.Tests
 {
@@ -15,14 +16,14 @@ namespace XMonitorHandler.Tests
 			return File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Logs", name));
 		}
 
-		public static Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.XMonitorHandler Start(params string[] settings)
+		public static Handler Start(params string[] settings)
 		{
 			NameValueCollection values = new NameValueCollection();
 			for (int i = 0; i + 1 < settings.Length; i += 2)
 			{
 				values.Add(settings[i], settings[i + 1]);
 			}
-			Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.XMonitorHandler handler = new Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.XMonitorHandler();
+			Handler handler = new Handler();
 			handler.Init("XMonitor", "4", values);
 			return handler;
 		}
@@ -30,11 +31,46 @@ namespace XMonitorHandler.Tests
 		/// <summary>
 		/// The text the SE Manager stores for a log: TransformOnReceive's output, the document then released
 		/// </summary>
-		public static string Receive(Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.XMonitorHandler handler, string log)
+		public static string Receive(Handler handler, string log)
 		{
 			string received = handler.TransformOnReceive(log);
 			handler.CurrentEvent = null;
 			return received;
+		}
+
+		/// <summary>
+		/// The text shown for a log: received, then TransformOnDisplay's output; the document is kept
+		/// </summary>
+		public static string Display(Handler handler, string log)
+		{
+			return handler.TransformOnDisplay(Receive(handler, log));
+		}
+
+		/// <summary>
+		/// Writes an alias configuration to a file of its own and returns its path
+		/// </summary>
+		public static string Config(string functions)
+		{
+			string path = Path.GetTempFileName();
+			File.WriteAllText(path, "<functions>" + functions + "</functions>");
+			return path;
+		}
+
+		public static string Value(XmlNode doc, string objectID)
+		{
+			return doc.SelectSingleNode("//object[objectID='" + objectID + "']/value").InnerText;
+		}
+
+		public static string PointText(XmlNode doc, string method, string element)
+		{
+			return doc.SelectSingleNode("//stackPoint[method='" + method + "']/" + element).InnerText;
+		}
+
+		public static XmlDocument Doc(string text)
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(text);
+			return doc;
 		}
 	}
 }

@@ -45,13 +45,16 @@ namespace XMonitorHandler.Tests
 		public void InitSettingsReachTheHandler()
 		{
 			string config = Logs.Config("<function name=\"Shop.Data.Orders.Load\" alias=\"Orders of {0}\"><parameter>id</parameter></function>");
-			Handler handler = Logs.Start("AliasConfig", config, "pluginPath", "/viewer", "isAdmin", "true", "RootPath", "/pdbs");
+			Handler handler = Logs.Start("AliasConfig", config, "pluginPath", "/viewer", "isAdmin", "true", "RootPath", "/pdbs",
+				"professionalLicenseLimitation", "true", "professionalLicenseLimitationTemplate", "Professional only");
 
 			string html = handler.GetHtml(Logs.Display(handler, Logs.Read("web.xml")));
 
 			Assert.Contains(">Orders&#160;of&#160;42</a>", html);
 			Assert.Contains("var pluginPath = '/viewer';", html);
 			Assert.Contains("var isAdmin = true;", html);
+			Assert.Contains("var professionalLicenseLimitation = true;", html);
+			Assert.Contains("var professionalLicenseLimitationTemplate = \"Professional only\";", html);
 			Assert.Equal("/pdbs", handler.PdbRootPath);
 		}
 

@@ -18,8 +18,6 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.Base
 		/// </summary>
 		public static string LoadParameter(NameValueCollection settings, string name)
 		{
-			if (settings == null)
-				return null;
 			return settings[name];
 		}
 

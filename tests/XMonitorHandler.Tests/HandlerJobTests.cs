@@ -161,6 +161,9 @@ namespace XMonitorHandler.Tests
 			Assert.Contains(">Stock.Services.StockService.GetStock(STRING&#160;item)</a>", html);
 			Assert.Contains("OD(t0,'A-7');", html);
 			Assert.Contains("href=\"server.html?entry=201\"", html);
+			Assert.Contains("class=\"Details High\"", html);
+			Assert.Contains("OpenContentForHigh();", html);
+			Assert.Contains("W('C:\\\\Stock\\\\bin\\\\Stock.dll')", html);
 		}
 
 		[Fact]

@@ -145,9 +145,10 @@ namespace XMonitorHandler.Tests
 		public void GetEventHashFollowsTheStackNotTheData()
 		{
 			string log = Logs.Read("web.xml");
+			string hash = Hash(log);
 
-			Assert.Equal(Hash(log), Hash(log.Replace("<value>42</value>", "<value>43</value>")));
-			Assert.NotEqual(Hash(log), Hash(log.Replace("<iPointer>12</iPointer>", "<iPointer>13</iPointer>")));
+			Assert.Equal(hash, Hash(log.Replace("<value>42</value>", "<value>43</value>")));
+			Assert.NotEqual(hash, Hash(log.Replace("<iPointer>12</iPointer>", "<iPointer>13</iPointer>")));
 		}
 
 		[Fact]

@@ -121,8 +121,10 @@ namespace XMonitorHandler.Tests
 			string log = Logs.Read("remoting.xml");
 			string withoutUri = log.Replace("<name>objectURI</name><objectID>3012</objectID>", "<name>other</name><objectID>3012</objectID>");
 
-			Assert.Equal(HandlerJobTests.Chain(log)[0].hashCode, HandlerJobTests.Chain(withoutUri)[0].hashCode);
-			Assert.NotEqual(HandlerJobTests.Chain(log)[0].hashCode, HandlerJobTests.Chain(withoutUri.Replace("<value>/Bank.rem</value>", "<value>/Vault.rem</value>"))[0].hashCode);
+			string withUri = HandlerJobTests.Chain(log)[0].hashCode;
+
+			Assert.Equal(withUri, HandlerJobTests.Chain(withoutUri)[0].hashCode);
+			Assert.NotEqual(withUri, HandlerJobTests.Chain(withoutUri.Replace("<value>/Bank.rem</value>", "<value>/Vault.rem</value>"))[0].hashCode);
 		}
 
 		[Fact]

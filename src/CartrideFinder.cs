@@ -44,7 +44,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 		{
 			protected internal override bool IsExistApplication(XmlNode eventDoc)
 			{
-				if (eventDoc.SelectSingleNode("//stackPoint/method[contains(.,\"Microsoft.ReportingServices\")]") != null)
+				if (eventDoc.SelectSingleNode("//stackPoint/namespace[contains(.,\"Microsoft.ReportingServices\")]") != null)
 					return true;
 
 				return base.IsExistApplication (eventDoc);
@@ -65,9 +65,9 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 		{
 			protected internal override bool IsExistApplication(XmlNode eventDoc)
 			{
-				if (eventDoc.SelectSingleNode("//stackPoint/method[contains(.,\"Microsoft.XLANGs.BizTalk\")]") != null)
+				if (eventDoc.SelectSingleNode("//stackPoint/namespace[contains(.,\"Microsoft.XLANGs.BizTalk\")]") != null)
 					return true;
-				if (eventDoc.SelectSingleNode("//stackPoint/method[contains(.,\"Microsoft.BizTalk\")]") != null)
+				if (eventDoc.SelectSingleNode("//stackPoint/namespace[contains(.,\"Microsoft.BizTalk\")]") != null)
 					return true;
 
 				return base.IsExistApplication (eventDoc);

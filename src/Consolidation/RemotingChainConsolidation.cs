@@ -69,11 +69,12 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.ConsolidationName
 			if (parametersName != null)
 			{
 				ObjectInfo[] evArray = dataRetrieval.GetArrayListObjects(parametersName);
+				ObjectInfo[] valueArray = (parameterValue != null ? dataRetrieval.GetArrayListObjects(parameterValue) : new ObjectInfo[0]);
 				for (int i = 0, c = evArray.Length; i < c; i++)
 				{
-					if (((IList) TypeNames).Contains(evArray[i].Type))
+					if (i < valueArray.Length && ((IList) TypeNames).Contains(valueArray[i].Type))
 					{
-						sb.Append(string.Format("{0}=", evArray[i].Value));
+						sb.Append(string.Format("{0}={1}", evArray[i].Value, valueArray[i].Value));
 					}
 
 					if (i + 1 != c)
@@ -194,7 +195,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.ConsolidationName
 		public static ChainEntryInfo FunctionInfo(XmlNode stackPoint) 
 		{
 			//Note: ALL follow code assume that remoting event has only ONE exception.
-			XmlNode mainEvent = stackPoint.SelectSingleNode("//event[1]");
+			XmlNode mainEvent = stackPoint.ParentNode.ParentNode;
 			//Constructing return value.
 			ChainEntryInfo info = new ChainEntryInfo();
 			info.entryData = "Remoting XMonitor";	// default data description

@@ -18,6 +18,7 @@ namespace XMonitorHandler.Tests
 	public class HandlerJobTests
 	{
 		private const string SqlMessage = "Timeout expired (SQL01);Deadlock";
+		private const string DerivedFirst = "<events><event><entryID>100</entryID><level>derived</level><stack></stack><objects></objects></event>";
 
 		private static string EventUrl(string kind, string entryID)
 		{
@@ -85,6 +86,8 @@ namespace XMonitorHandler.Tests
 			Assert.Equal(SqlMessage, doc.SelectSingleNode("//exception/description").InnerText);
 			Assert.Equal("High", Logs.PointText(doc, "Load", "style"));
 			Assert.Equal("Normal", Logs.PointText(doc, "Page_Load", "style"));
+			doc = Logs.Doc(Logs.Display(Logs.Start(), Logs.Read("web.xml").Replace("<events>", DerivedFirst)));
+			Assert.Equal("System.Data.SqlClient.SqlException", doc.SelectSingleNode("//exception/type").InnerText);
 		}
 
 		[Fact]
@@ -107,6 +110,8 @@ namespace XMonitorHandler.Tests
 			Assert.Equal("1.2.0.0", info.componentVersion);
 			Assert.Equal("/Shop/Default.aspx failed with System.Data.SqlClient.SqlException: " + SqlMessage, info.Description);
 			Assert.Equal("/Shop/Default.aspx failed in System.Web.Services.Protocols.SoapHttpClientProtocol.Invoke [System.Data.SqlClient.SqlException]", info.rootNode["description"]);
+			string remoting = Logs.Read("remoting.xml").Replace("<objectID>3022</objectID></variable>", "<objectID>3099</objectID></variable>");
+			Assert.Equal("", handler.GetEventInfoEx(Logs.Receive(handler, remoting), 0).rootNode["externalResources"]);
 		}
 
 		[Fact]
@@ -193,6 +198,12 @@ namespace XMonitorHandler.Tests
 			Assert.Equal("COM+ XMonitor", complus.entryData);
 			Assert.Equal("", complus.chainProperties["account"]);
 			Assert.Equal(remoting[1].chainProperties["hashCodePermanent"], complus.chainProperties["hashCodePermanent"]);
+
+			string service = Logs.Read("service.xml");
+			Assert.Equal(server.hashCode, Chain(service.Replace("<events>", DerivedFirst))[0].hashCode);
+			Assert.Equal(remoting[1].hashCode, Chain(Logs.Read("remoting.xml").Replace("<events>", DerivedFirst))[1].hashCode);
+			Assert.Equal(server.hashCode, Chain(service.Replace("<objectID>2010</objectID></element>", "<objectID>2010</objectID></element><element><index>1</index><objectID>2002</objectID></element>")
+				.Replace("<name>_e</name><objectID>2003</objectID>", "<name>_e</name><objectID>2099</objectID>"))[0].hashCode);
 		}
 
 		[Fact]

@@ -199,11 +199,12 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 		{
 			if(xslt == null) 
 			{
-				xslt = new XmlDocument();
+				XmlDocument loaded = new XmlDocument();
 				using (Stream strm = Assembly.GetExecutingAssembly().GetManifestResourceStream("XMonitorHandlerV4.Res.Body.xslt"))
 				{
-					xslt.Load(strm);
+					loaded.Load(strm);
 				}
+				xslt = loaded;
 			}
 			return xslt;
 		}
@@ -469,7 +470,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 				return false;
 
 			// VisibleNamespaces config -> array
-			string[] arNamespaces = this.visibleNamespaces.Split(';');
+			string[] arNamespaces = this.visibleNamespaces.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 			
 			// Current stack point namespace
 			string fullName = n["namespace"].InnerText;
@@ -832,6 +833,8 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 				string errorType = GetErrorType( eventNode );
 				string errorDescription = GetErrorDescription( eventNode );
 				XmlNode excNode = eventNode.SelectSingleNode( "exception" );
+				if ( excNode == null )
+					continue;
 				XmlNode idNode = ( (XmlDocument) d ).CreateElement("id");
 				idNode.InnerText = excNode.InnerText;
 				XmlNode typeNode = ( (XmlDocument) d ).CreateElement("type");
@@ -1147,7 +1150,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
                                 }
 							}
 						}
-						rootIndex = idRootNode;
+						rootIndex = Math.Max( rootIndex, idRootNode );
 						if( BreakFirst ) break;
 				}
 			}
@@ -1270,6 +1273,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 						ServerFunctions[i].Method + "']" );
 					for ( int j = 0; j < serverNodes.Count; j ++ )
 					{
+						serverNode = ( (XmlDocument) d ).CreateElement( "serverLink" );
 						serverNode.InnerText = callback("server" ,entryID);
 						if ( ! serverNode.InnerText.Equals( string.Empty ) )
 							serverNodes[j].AppendChild( serverNode );
@@ -1307,6 +1311,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 
 				if ( clientNodes != null  )
 				{					
+					clientNode = ( (XmlDocument) d ).CreateElement( "clientLink" );
 					clientNode.InnerText = callback( "client" ,entryID);
 					if ( ! clientNode.InnerText.Equals( string.Empty ) )
 						clientNodes.AppendChild( clientNode );

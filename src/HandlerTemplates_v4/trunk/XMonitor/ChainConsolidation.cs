@@ -78,6 +78,8 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
             while (queue.Count != 0)
             {
                 XmlNode item = (XmlNode) queue.Dequeue();
+                if (item == null)
+                    continue;
                 string objectID = item["objectID"].InnerText;
                 if (!visitedObjects.Contains(objectID))
                 {
@@ -156,7 +158,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
         public static string GetRuntimeHash(XmlNode stackPoint, string computerName)
         {
             XmlNode parameters = stackPoint["parameters"];
-            XmlNode eventNode = stackPoint.SelectSingleNode("//event[1]");
+            XmlNode eventNode = stackPoint.ParentNode.ParentNode;
 
             string methodName = ChainConsolidation.GetParameterValue("methodName", parameters, eventNode);
             if (methodName.Length == 0)
@@ -178,7 +180,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
         public static string GetPermanentHash(XmlNode stackPoint, string computerName)
         {
             XmlNode parameters = stackPoint["parameters"];
-            XmlNode eventNode = stackPoint.SelectSingleNode("//event[1]");
+            XmlNode eventNode = stackPoint.ParentNode.ParentNode;
 
             string methodName = ChainConsolidation.GetParameterValue("methodName", parameters, eventNode);
             if (methodName.Length == 0)

@@ -30,7 +30,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.DataRetrieval
                         objectNode = eventNode.SelectSingleNode(unitBasePath);
                     }
 
-                    for (int index = 1; index < parameterNames.Length; index++)
+                    for (int index = 1; index < parameterNames.Length && objectNode != null; index++)
                     {
                             unitBasePath = string.Format("members/variable[name='{0}']", parameterNames[index]);
                             objectNode = objectNode.SelectSingleNode(unitBasePath);
@@ -63,17 +63,17 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.DataRetrieval
                 {
                     string objectFindPath = string.Format("objects/object[objectID='{0}']", objectID.InnerText);
                     result = eventNode.SelectSingleNode(objectFindPath);
-                    if (result.Attributes["xsi:type"].Value.Equals("lg:ClassObject"))
+                    if (result != null && result.Attributes["xsi:type"] != null && result.Attributes["xsi:type"].Value.Equals("lg:ClassObject"))
                     {
                         objectID = result.SelectSingleNode("members/variable/objectID");
                         objectFindPath = string.Format("objects/object[objectID='{0}']", objectID.InnerText);
                         result = eventNode.SelectSingleNode(objectFindPath);
                     }
 
-                    XmlNode objectType = result.SelectSingleNode("type");
+                    XmlNode objectType = (result != null ? result.SelectSingleNode("type") : null);
                     string elementType = (objectType != null ? objectType.InnerText : string.Empty);
 
-                    XmlNode objectValue = result.SelectSingleNode("value");
+                    XmlNode objectValue = (result != null ? result.SelectSingleNode("value") : null);
                     string elementValue = (objectValue != null ? objectValue.InnerText : string.Empty);
 
                     ObjectInfo elementInfo = new ObjectInfo(string.Empty, elementType, elementValue);
@@ -123,6 +123,11 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.DataRetrieval
                         {
                             unitBasePath = string.Format("objects/object[objectID = \"{0}\"]", objectId.InnerText);
                             itemObject = eventNode.SelectSingleNode(unitBasePath);
+                            if (itemObject != null)
+                            {
+                                unitBasePath = string.Format("members/variable[name=\"{0}\"]", parameterName);
+                                itemObject = itemObject.SelectSingleNode(unitBasePath);
+                            }
                         }
                         else
                         {
@@ -161,7 +166,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.DataRetrieval
                         {
                             unitBasePath = string.Format("objects/object[objectID = \"{0}\"]", objectId.InnerText);
                             itemObject = eventNode.SelectSingleNode(unitBasePath);
-                            valueNode = itemObject.SelectSingleNode("value");
+                            valueNode = (itemObject != null ? itemObject.SelectSingleNode("value") : null);
                         }
                     }
 

@@ -1031,7 +1031,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
                         }
                     }
 
-                    string moduleName = System.Web.HttpUtility.HtmlEncode(eventInfo.component.Replace("'", "'"));
+                    string moduleName = eventInfo.component;
 
                     XmlNode module = node.FirstChild.SelectSingleNode("modules/module[path = \"" + moduleName + "\"]");
 

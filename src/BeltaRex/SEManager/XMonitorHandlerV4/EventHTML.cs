@@ -1273,10 +1273,9 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 						ServerFunctions[i].Method + "']" );
 					for ( int j = 0; j < serverNodes.Count; j ++ )
 					{
-						serverNode = ( (XmlDocument) d ).CreateElement( "serverLink" );
 						serverNode.InnerText = callback("server" ,entryID);
 						if ( ! serverNode.InnerText.Equals( string.Empty ) )
-							serverNodes[j].AppendChild( serverNode );
+							serverNodes[j].AppendChild( serverNode.CloneNode( true ) );
 					}
 				}
 
@@ -1299,7 +1298,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 				{					
 					clientNode.InnerText = callback( "client" ,entryID);
 					if ( ! clientNode.InnerText.Equals( string.Empty ) )
-						clientNodes.AppendChild( clientNode );
+						clientNodes.AppendChild( clientNode.CloneNode( true ) );
 				}
 
 				// Client .NET Remoting Nodes
@@ -1311,10 +1310,9 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 
 				if ( clientNodes != null  )
 				{					
-					clientNode = ( (XmlDocument) d ).CreateElement( "clientLink" );
 					clientNode.InnerText = callback( "client" ,entryID);
 					if ( ! clientNode.InnerText.Equals( string.Empty ) )
-						clientNodes.AppendChild( clientNode );
+						clientNodes.AppendChild( clientNode.CloneNode( true ) );
 				}
 			}
 			// mark enterprise services(component plus) nodes

@@ -434,7 +434,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 		{
 			// Check whether the given function is interesting or not
 			bool ret = false;
-			string fullName = "" + n["namespace"].InnerText + "." + n["class"].InnerText + "." + n["method"].InnerText;
+			string fullName = n["namespace"].InnerText + "." + n["class"].InnerText + "." + n["method"].InnerText;
 			for( int i=0; i<this.interestingFunctions.Length; i++ )
 			{
 				if( this.interestingFunctions[i].Equals( fullName ) )
@@ -573,8 +573,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 		{			
             EncodeStackNodes( d );
 
-            string ret = XMLTools.XSLTransform ( LoadXSL(), d );
-            return ret;
+            return XMLTools.XSLTransform ( LoadXSL(), d );
  		}
 
         /// <summary>
@@ -856,24 +855,24 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 		/// <returns>Array of trimmed strings(removed tabs) </returns>
 		private static string[] TrimLeftTabs( string[] lines )
 		{
-			int maxOffestValue = Int32.MaxValue;
+			int minOffset = Int32.MaxValue;
 
 			for ( int i = 0; i < lines.Length; i ++ )
 			{
 				if ( lines[i].Trim().Length > 0 )
 				{
 					char[] charLine = lines[i].ToCharArray();
-					int offestValue;
-					for ( offestValue = 0; offestValue < charLine.Length && ( charLine[offestValue] == '\t' || charLine[offestValue] == ' ' ); offestValue ++ );
-					maxOffestValue = ( offestValue < maxOffestValue ) ? offestValue : maxOffestValue;
+					int offset;
+					for ( offset = 0; offset < charLine.Length && ( charLine[offset] == '\t' || charLine[offset] == ' ' ); offset ++ );
+					minOffset = ( offset < minOffset ) ? offset : minOffset;
 				}
 			}
 
-			if ( maxOffestValue != Int32.MaxValue && maxOffestValue > 0)
+			if ( minOffset != Int32.MaxValue && minOffset > 0)
 				for ( int i = 0; i < lines.Length; i ++ )
 				{
 					if ( lines[i].Trim().Length > 0 )					
-						lines[i] = lines[i].Substring( maxOffestValue );						
+						lines[i] = lines[i].Substring( minOffset );						
 				}
 
 			
@@ -973,7 +972,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 
 		public static string FullMethodName( XmlNode stackPoint )
 		{
-			System.Text.StringBuilder fullName = new System.Text.StringBuilder();
+			StringBuilder fullName = new StringBuilder();
 
 			XmlNode namespaceNode = stackPoint.SelectSingleNode( "namespace" );
 			if ( namespaceNode != null && namespaceNode.InnerText != string.Empty )			 
@@ -1027,7 +1026,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 
 		public void AppendAliases( XmlNode d )
 		{
-			XmlNodeList stackPoints = (d).SelectNodes("//stackPoint");
+			XmlNodeList stackPoints = d.SelectNodes("//stackPoint");
 			for( int i = 0; i < stackPoints.Count; i++ )
 			{
 				XmlNode stackPoint = stackPoints[i];
@@ -1238,9 +1237,9 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 							if ( hashedElements[WFFields[v].ParentNode] != null )
 							{
 								//in this case hide it
-								XmlNode ParentNode = (XmlNode)hashedElements[WFFields[v].ParentNode];
+								XmlNode emptyTitle = (XmlNode)hashedElements[WFFields[v].ParentNode];
 								hashedElements.Remove ( WFFields[v].ParentNode );
-								ParentNode.ParentNode.RemoveChild ( ParentNode );
+								emptyTitle.ParentNode.RemoveChild ( emptyTitle );
 							}
 
 							if( alreadyShown )
@@ -1280,39 +1279,39 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 				}
 
 				//Client Nodes
-				XmlNode clientNodes = eventNode.SelectSingleNode(
+				XmlNode clientPoint = eventNode.SelectSingleNode(
 					"stack/stackPoint[namespace='" + 
 					ClientFunctionPrimary.NameSpace + "' and class='" +
 					ClientFunctionPrimary.Class + "' and method='" +
 					ClientFunctionPrimary.Method + "']" );
-				if( clientNodes == null )
+				if( clientPoint == null )
 				{
-					clientNodes = eventNode.SelectSingleNode(
+					clientPoint = eventNode.SelectSingleNode(
 						"stack/stackPoint[namespace='" + 
 						ClientFunctionSecondary.NameSpace + "' and class='" +
 						ClientFunctionSecondary.Class + "' and method='" +
 						ClientFunctionSecondary.Method + "']" );				
 				}
 
-				if ( clientNodes != null  )
+				if ( clientPoint != null  )
 				{					
 					clientNode.InnerText = callback( "client" ,entryID);
 					if ( ! clientNode.InnerText.Equals( string.Empty ) )
-						clientNodes.AppendChild( clientNode.CloneNode( true ) );
+						clientPoint.AppendChild( clientNode.CloneNode( true ) );
 				}
 
 				// Client .NET Remoting Nodes
-				clientNodes = eventNode.SelectSingleNode(
+				clientPoint = eventNode.SelectSingleNode(
 					"stack/stackPoint[namespace='System.Runtime.Remoting.Proxies' and class='RealProxy' and method='HandleReturnMessage']" );
-				if ( clientNodes == null ) 
-					clientNodes = eventNode.SelectSingleNode(
+				if ( clientPoint == null ) 
+					clientPoint = eventNode.SelectSingleNode(
 						"stack/stackPoint[namespace='System.Runtime.Remoting.Proxies' and class='RemotingProxy' and method='Invoke']" );
 
-				if ( clientNodes != null  )
+				if ( clientPoint != null  )
 				{					
 					clientNode.InnerText = callback( "client" ,entryID);
 					if ( ! clientNode.InnerText.Equals( string.Empty ) )
-						clientNodes.AppendChild( clientNode.CloneNode( true ) );
+						clientPoint.AppendChild( clientNode.CloneNode( true ) );
 				}
 			}
 			// mark enterprise services(component plus) nodes
@@ -1343,7 +1342,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 			if (callback != null)
 				MarkServiceNodes( d, callback );
 
-			System.Text.StringBuilder sb = new System.Text.StringBuilder();
+			StringBuilder sb = new StringBuilder();
 			sb.Append("<Script Language='JavaScript'><!-- ");
 			sb.AppendFormat("\nvar pluginPath = '{0}';",PluginPath);
 			sb.AppendFormat("\nvar plugin64Path = '{0}';",Plugin64Path);
@@ -1646,23 +1645,23 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 			for ( int i = 0; i < hiddenRules.Count; i ++ )
 			{
 				string regex = GetAttributeValue ( hiddenRules[i], "regex" );
-				string r = GetAttributeValue ( hiddenRules[i], "replacement" );
-				string t = GetAttributeValue ( hiddenRules[i], "type" );
+				string replacement = GetAttributeValue ( hiddenRules[i], "replacement" );
+				string type = GetAttributeValue ( hiddenRules[i], "type" );
 				if ( regex.Length > 0 )
 				{
-					Regex r1 = new Regex( regex, RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled| RegexOptions.IgnorePatternWhitespace );
+					Regex regexp = new Regex( regex, RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled| RegexOptions.IgnorePatternWhitespace );
 
-					switch ( t )
+					switch ( type )
 					{
 						case "field":
-							CorrectMembersInformation ( r1, d );
+							CorrectMembersInformation ( regexp, d );
 							break;
 						case "value":
-							CorrectValuesInformation ( r1, r, d );
+							CorrectValuesInformation ( regexp, replacement, d );
 							break;
 						case "all":
-							CorrectMembersInformation ( r1, d );
-							CorrectValuesInformation ( r1, r, d );
+							CorrectMembersInformation ( regexp, d );
+							CorrectValuesInformation ( regexp, replacement, d );
 							break;
 					}
 				}

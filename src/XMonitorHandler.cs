@@ -9,6 +9,7 @@ using System.Collections.Specialized;
 
 using Beltarex.Intercept.SEManager;
 using Beltarex.Intercept.SEManager.CustomHandlers.Base;
+using Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.PdbManagement;
 
 namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 {
@@ -604,7 +605,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
         {
             if (parser != null)
             {
-                Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.PdbManagement.ILocalPDBHandler localPDBHandler = new Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.PdbManagement.LocalPDBHandler();
+                ILocalPDBHandler localPDBHandler = new LocalPDBHandler();
                 localPDBHandler.UpdateXML(this.CurrentEvent.FirstChild.OwnerDocument, parser);
             }
             return this.CurrentEvent.OuterXml;
@@ -628,7 +629,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
                 {
                     string data = (string)args[0];
                     int clientTimeOffset = (int)args[1];
-                    this.UpdateCurrentDocument((string)data);
+                    this.UpdateCurrentDocument(data);
                     string utcFormat = "yyyy-MM-ddTHH:mm:ss";
                     XmlDocument xmlDoc = (XmlDocument)CurrentEvent;
                     XmlNodeList modulesTimeNode = xmlDoc.SelectNodes("//modules/module[dateModified != \"\"]/dateModified");
@@ -654,7 +655,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
                 {
                     string clientData = (string)args[0];
                     int clientTimeOffsetInMinutes = (int)args[1];
-                    this.UpdateCurrentDocument((string)clientData);
+                    this.UpdateCurrentDocument(clientData);
                     string clientFormat = "yyyy-MM-dd HH:mm:ss";
                     string utcFormat = "yyyy-MM-ddTHH:mm:ss";
                     XmlDocument xmlDoc = (XmlDocument)CurrentEvent;

@@ -50,32 +50,32 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.PdbManagement
         /// <param name="locals">Locals list</param>
         private void CreateLocalsNode(XmlNode node, IList locals)
         {
-            // get object IDs for current locals
-            XmlNodeList objectIDs = node.SelectNodes("./locals/variable/name");
+            // get names of current locals
+            XmlNodeList localNames = node.SelectNodes("./locals/variable/name");
             
-            //  get object node
-            XmlNode objectsNode =  node.ParentNode.ParentNode;
+            //  get event node
+            XmlNode eventNode =  node.ParentNode.ParentNode;
 
-            for (int i = 0; i < objectIDs.Count; i++)
+            for (int i = 0; i < localNames.Count; i++)
             {
                 if (locals[i] != null)
                 {
-                    objectIDs[i].InnerText = locals[i].ToString();
+                    localNames[i].InnerText = locals[i].ToString();
                 }
                 else
                 {
                     //get parent object
-                    XmlNode  parentNode =  objectIDs[i].ParentNode;
+                    XmlNode  parentNode =  localNames[i].ParentNode;
 
                     //get me objectId and find my xml object
                     string objectId = (parentNode.SelectSingleNode("./objectID")).InnerText;
                     string nodepath = "objects/object[objectID=\"" + objectId + "\"]";
-                    XmlNode  node2del = objectsNode.SelectSingleNode(nodepath, NameSpaceManager);
+                    XmlNode  node2del = eventNode.SelectSingleNode(nodepath, NameSpaceManager);
                     
                     //remove object from main xml
                     node2del.ParentNode.RemoveChild(node2del);
                     //remove my local variable xml segment
-                    objectIDs[i].ParentNode.ParentNode.RemoveChild(objectIDs[i].ParentNode);
+                    localNames[i].ParentNode.ParentNode.RemoveChild(localNames[i].ParentNode);
                 }
             }
         }
@@ -126,8 +126,8 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.PdbManagement
             curDocument = eventDoc;
             
             //perform search for all loaded modules info including server versions
-            XmlNodeList references2del = curDocument.SelectNodes("/lg:log/modules//module", NameSpaceManager);
-            foreach (XmlNode node in references2del)
+            XmlNodeList modules = curDocument.SelectNodes("/lg:log/modules//module", NameSpaceManager);
+            foreach (XmlNode node in modules)
             {
                 //get module name
                 string moduleName = node.SelectSingleNode("name").InnerText;
@@ -141,13 +141,13 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.PdbManagement
                 {
                     try
                     {
-                         date = DateTime.ParseExact(moduleTimestamp, dateFormat, (IFormatProvider)CultureInfo.InvariantCulture);
+                         date = DateTime.ParseExact(moduleTimestamp, dateFormat, CultureInfo.InvariantCulture);
                     }
                     catch
                     {
                         try
                         {
-                             date = DateTime.Parse(moduleTimestamp, (IFormatProvider)CultureInfo.InvariantCulture);
+                             date = DateTime.Parse(moduleTimestamp, CultureInfo.InvariantCulture);
                         }
                         catch
                         {
@@ -178,7 +178,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.PdbManagement
                             LoadStatus status = parser.LoadModule(moduleName, moduleVersion, date);
 
                             //we successfully loaded pdb file
-                            if ((status == LoadStatus.Success))
+                            if (status == LoadStatus.Success)
                             {
                                 // append additional information to XML
                                 AppendPdbInfo(stackPoints, parser);

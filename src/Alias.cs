@@ -52,14 +52,14 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.Aliasing
 				{
 					if (i + 2 < pathElems.Length)
 					{
-						int ans = 0;
+						int index = 0;
 						if (IsNumber(pathElems[i + 2]))
 						{
-							ans = int.Parse(pathElems[i + 2], CultureInfo.InvariantCulture);
+							index = int.Parse(pathElems[i + 2], CultureInfo.InvariantCulture);
 							i++;
 						}
 
-						XmlNode child = obj.SelectSingleNode("elements/element[index=" + ans + "]/objectID");
+						XmlNode child = obj.SelectSingleNode("elements/element[index=" + index + "]/objectID");
 						if (child != null)
 						{
 							objectID = child.InnerText;	
@@ -108,10 +108,10 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.Aliasing
 				if (argNum == "this")
 				{
 			
-					XmlNode msg = _stackPoint.SelectSingleNode("this");
-					if (msg != null)
+					XmlNode objectIDNode = _stackPoint.SelectSingleNode("this");
+					if (objectIDNode != null)
 					{
-						string objectID = msg.InnerText;
+						string objectID = objectIDNode.InnerText;
 						retValue = GetVarValue(_stackPoint, param, objectID);			
 					}
 				} 
@@ -129,19 +129,19 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.Aliasing
 				{
 					string[] arglist = argNum.Split(':');
 					string argName = arglist[1];
-					XmlNode msg = _stackPoint.SelectSingleNode("parameters/variable[name='" + argName + "']/objectID");
-					if (msg != null)
+					XmlNode objectIDNode = _stackPoint.SelectSingleNode("parameters/variable[name='" + argName + "']/objectID");
+					if (objectIDNode != null)
 					{
-						string objectID = msg.InnerText;
+						string objectID = objectIDNode.InnerText;
 						retValue = GetObjectType(_stackPoint, objectID);			
 					}
 				}
 				else
 				{
-					XmlNode msg = _stackPoint.SelectSingleNode("parameters/variable[name='" + argNum + "']/objectID");
-					if (msg != null)
+					XmlNode objectIDNode = _stackPoint.SelectSingleNode("parameters/variable[name='" + argNum + "']/objectID");
+					if (objectIDNode != null)
 					{
-						string objectID = msg.InnerText;
+						string objectID = objectIDNode.InnerText;
 						retValue = GetVarValue(_stackPoint, param, objectID);			
 					}
 				}

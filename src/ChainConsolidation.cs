@@ -171,10 +171,10 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
                 absoluteUri = absoluteUri.Replace("localhost", computerName);
             string allParameterInfo = AllParameterInfo(stackPoint);
 
-            string tested = String.Format("{0}({2})|{1}|{3}", methodName, ChainConsolidation.EVENT_TYPE,
+            string hashingData = String.Format("{0}({2})|{1}|{3}", methodName, ChainConsolidation.EVENT_TYPE,
                                           allParameterInfo, absoluteUri);
 
-            return RemotingChainConsolidation.GetHash(tested);
+            return RemotingChainConsolidation.GetHash(hashingData);
         }
 
         public static string GetPermanentHash(XmlNode stackPoint, string computerName)
@@ -186,9 +186,9 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
             if (methodName.Length == 0)
                 methodName = ChainConsolidation.GetParameterValue("0$methodName", parameters, eventNode);
 
-            string tested = methodName + "|" + ChainConsolidation.EVENT_TYPE ;
+            string hashingData = methodName + "|" + ChainConsolidation.EVENT_TYPE ;
 
-            return RemotingChainConsolidation.GetHash(tested);
+            return RemotingChainConsolidation.GetHash(hashingData);
         }
 
         public static ArrayList GetFunctions(XmlNode dEvent, string computerName)

@@ -68,13 +68,13 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.ConsolidationName
 
 			if (parametersName != null)
 			{
-				ObjectInfo[] evArray = dataRetrieval.GetArrayListObjects(parametersName);
+				ObjectInfo[] nameArray = dataRetrieval.GetArrayListObjects(parametersName);
 				ObjectInfo[] valueArray = (parameterValue != null ? dataRetrieval.GetArrayListObjects(parameterValue) : new ObjectInfo[0]);
-				for (int i = 0, c = evArray.Length; i < c; i++)
+				for (int i = 0, c = nameArray.Length; i < c; i++)
 				{
 					if (i < valueArray.Length && ((IList) TypeNames).Contains(valueArray[i].Type))
 					{
-						sb.Append(string.Format("{0}={1}", evArray[i].Value, valueArray[i].Value));
+						sb.Append(string.Format("{0}={1}", nameArray[i].Value, valueArray[i].Value));
 					}
 
 					if (i + 1 != c)
@@ -131,10 +131,10 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.ConsolidationName
 
 				if (objectURI.Length > 0)
 				{
-					int tmpIndex = objectURI.LastIndexOf('/');
-					if (tmpIndex >= 0)
+					int lastSlash = objectURI.LastIndexOf('/');
+					if (lastSlash >= 0)
 					{
-						objectURI = objectURI.Substring(tmpIndex);
+						objectURI = objectURI.Substring(lastSlash);
 					}
 				}
 			}	
@@ -153,9 +153,9 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.ConsolidationName
 			return path;
 		}
 
-		public static System.Collections.ArrayList GetFunctions(XmlNode dEvent)
+		public static ArrayList GetFunctions(XmlNode dEvent)
 		{
-			System.Collections.ArrayList arrayList = new System.Collections.ArrayList();
+			ArrayList arrayList = new ArrayList();
 			XmlNode mEvent = dEvent.SelectSingleNode("//event[level != 'derived']");
 			if (mEvent != null) //For CSI derived events
 			{
@@ -203,13 +203,13 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.ConsolidationName
 
 			string methodName = string.Empty;
 			string objectURI = string.Empty;
-			XmlNode arrayList = stackPoint.SelectSingleNode("parameters/variable[name='msg' or name='reqMsg' or name='msgData']/objectID");
+			XmlNode messageID = stackPoint.SelectSingleNode("parameters/variable[name='msg' or name='reqMsg' or name='msgData']/objectID");
 			string evalResult = string.Empty;
 
-			if (arrayList != null)
+			if (messageID != null)
 			{
 				XmlNode parametersNode = stackPoint.SelectSingleNode("//objects/object[objectID = '" + 
-					arrayList.InnerText + "']/members");
+					messageID.InnerText + "']/members");
 				methodName = GetMethodName(parametersNode, mainEvent);
 				if (methodName == string.Empty) return null;
 				objectURI = GetObjectURI(parametersNode, mainEvent);
@@ -227,15 +227,14 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.ConsolidationName
 			if (methodName != string.Empty)
 			{
 				//Remoting hashing differs from the traditional (based on only functioName+args and objectURI)
-				string tmp = string.Format("{0}({2})|{1}|{3}", methodName, "exception", evalResult, objectURI);
-				info.hashCode = GetHash(tmp);
+				info.hashCode = GetHash(string.Format("{0}({2})|{1}|{3}", methodName, ChainConsolidation.EVENT_TYPE, evalResult, objectURI));
 
 				info.chainProperties = new Hashtable();
 				info.chainProperties.Add("duration",0);
 				info.chainProperties.Add("entryOffset",0);
 
 				// keeping permanent `hashCode`
-				string permanentHash = string.Format("{0}|{1}", methodName, "exception");
+				string permanentHash = string.Format("{0}|{1}", methodName, ChainConsolidation.EVENT_TYPE);
 				info.chainProperties.Add("hashCodePermanent", GetHash(permanentHash));
 
 				info.entryData = "Remoting XMonitor";

@@ -40,8 +40,8 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.ConsolidationName
 				if (methodName != null && methodName != string.Empty)
 				{
 					string evalResult = String.Empty;
-					string hdRuntime = String.Format(ComPlusChainConsolidation.RuntimeHashTpl, methodName, "exception", evalResult);
-					string hdPermanent = String.Format(ComPlusChainConsolidation.PermanentHashTpl, methodName, "exception");
+					string hdRuntime = String.Format(ComPlusChainConsolidation.RuntimeHashTpl, methodName, ChainConsolidation.EVENT_TYPE, evalResult);
+					string hdPermanent = String.Format(ComPlusChainConsolidation.PermanentHashTpl, methodName, ChainConsolidation.EVENT_TYPE);
 					ChainEntryInfo chainEntryInfo = GetChainEntryInfo(hdRuntime, hdPermanent, node, ChainEntryType.remote);
 					result.Add(chainEntryInfo);
 				}
@@ -61,8 +61,8 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.ConsolidationName
 					if (methodNode != null && methodNode.InnerText != string.Empty)
 					{
 						string evalResult = string.Empty;
-						string hdRuntime = String.Format(ComPlusChainConsolidation.RuntimeHashTpl, methodNode.InnerText, "exception", evalResult);
-						string hdPermanent = String.Format(ComPlusChainConsolidation.PermanentHashTpl, methodNode.InnerText, "exception");
+						string hdRuntime = String.Format(ComPlusChainConsolidation.RuntimeHashTpl, methodNode.InnerText, ChainConsolidation.EVENT_TYPE, evalResult);
+						string hdPermanent = String.Format(ComPlusChainConsolidation.PermanentHashTpl, methodNode.InnerText, ChainConsolidation.EVENT_TYPE);
 						ChainEntryInfo chainEntryInfo = GetChainEntryInfo(hdRuntime, hdPermanent, lastExceptionPoint.ParentNode.ParentNode, ChainEntryType.remote);
 						result.Add(chainEntryInfo);
 					}
@@ -106,8 +106,8 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.ConsolidationName
 					if (methodName != null && methodName != string.Empty)
 					{
 						string evalResult = string.Empty;
-						string hdRuntime = String.Format(ComPlusChainConsolidation.RuntimeHashTpl, methodName, "exception", evalResult);
-						string hdPermanent = String.Format(ComPlusChainConsolidation.PermanentHashTpl, methodName, "exception");
+						string hdRuntime = String.Format(ComPlusChainConsolidation.RuntimeHashTpl, methodName, ChainConsolidation.EVENT_TYPE, evalResult);
+						string hdPermanent = String.Format(ComPlusChainConsolidation.PermanentHashTpl, methodName, ChainConsolidation.EVENT_TYPE);
 						ChainEntryInfo chainEntryInfo = GetChainEntryInfo(hdRuntime, hdPermanent, node, ChainEntryType.local);
 						result.Add(chainEntryInfo);
 					}
@@ -121,11 +121,10 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.ConsolidationName
 		{
 			string methodName = null;
 			
-			string methodNameParamName = "reqMsg.methodName";
-			string methodNameNode = retrieval.GetParameterValue(method, methodNameParamName);
-			if (methodNameNode != null)
+			string methodNameValue = retrieval.GetParameterValue(method, "reqMsg.methodName");
+			if (methodNameValue != null)
 			{
-				methodName = methodNameNode;
+				methodName = methodNameValue;
 			}
 			
 			return methodName;

@@ -10,7 +10,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 	/// </summary>
 	class CartrideFinder
 	{
-		private static readonly System.Collections.ArrayList CartridgeSet = new System.Collections.ArrayList();
+		private static readonly ArrayList CartridgeSet = new ArrayList();
 
 		static CartrideFinder()
 		{

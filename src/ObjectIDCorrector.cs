@@ -49,9 +49,9 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 
 
 			// Construct the XPath string with built in objectIDs to exclude - NOTE: Strings should NOT be included!!!
-			String xpathExcludeWnLtrls = "[text()!='0' and text()!='1' and text()!='2' and text()!='3' and text()!='4' and text()!='5' and text()!='6' and text()!='7']" ;
+			String xpathExcludeBuiltInIDs = "[text()!='0' and text()!='1' and text()!='2' and text()!='3' and text()!='4' and text()!='5' and text()!='6' and text()!='7']" ;
 						
-			XmlNodeList nodes = doc.SelectNodes("//objects/object/objectID"+xpathExcludeWnLtrls);
+			XmlNodeList nodes = doc.SelectNodes("//objects/object/objectID"+xpathExcludeBuiltInIDs);
 
 			for (int i=0;i<nodes.Count;i++)
 			{
@@ -71,19 +71,19 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 			}
 
 			// Also change the variable object ID values
-			nodes = doc.SelectNodes("//variable/objectID"+xpathExcludeWnLtrls);
+			nodes = doc.SelectNodes("//variable/objectID"+xpathExcludeBuiltInIDs);
 			this.CorrectObjectIDInList(nodes);
 
 			// correct the elements
-			nodes = doc.SelectNodes("//element/objectID"+xpathExcludeWnLtrls);
+			nodes = doc.SelectNodes("//element/objectID"+xpathExcludeBuiltInIDs);
 			this.CorrectObjectIDInList(nodes);
 
 			// correct the 'this or current context (when a local function is called)' for a stack point
-			nodes = doc.SelectNodes("//stack/stackPoint/this"+xpathExcludeWnLtrls);
+			nodes = doc.SelectNodes("//stack/stackPoint/this"+xpathExcludeBuiltInIDs);
 			this.CorrectObjectIDInList(nodes);
 
 			// correct the exception
-			nodes = doc.SelectNodes("//exception/id"+xpathExcludeWnLtrls);
+			nodes = doc.SelectNodes("//exception/id"+xpathExcludeBuiltInIDs);
 			this.CorrectObjectIDInList(nodes);
 		}
 	}

@@ -5,7 +5,7 @@ using System.Xml;
 namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 {
 	/// <summary>
-	/// Finds the external resources that the client calls of an event name.
+	/// Finds the external resources named by the client calls on the stacks of an event.
 	/// </summary>
 	internal class ResourceMoniker
 	{

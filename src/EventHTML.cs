@@ -251,7 +251,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 		protected static string GetFillScript ( XmlNode data, StringCollection scTypes )
 		{
 			StringBuilder sb = new StringBuilder();
-			XmlNodeList singlevals = data.FirstChild.SelectNodes(
+			XmlNodeList objectNodes = data.FirstChild.SelectNodes(
 				"//object[objectID!='0' and objectID!='1' and objectID!='2' and objectID!='3' and objectID!='4' and objectID!='5' and objectID!='6' and objectID!='7']"
 				); 
 
@@ -267,14 +267,14 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 			sb.Append("\nOD(t0, 'All member variables have a NULL value.');");
 			sb.Append("\nOD(t0, 'The object members can not be retrieved.');");
             
-			for( int i=0; i<singlevals.Count; i++ )
+			for( int i=0; i<objectNodes.Count; i++ )
 			{
-				XmlNode on = singlevals[i];
-				string type = on.SelectSingleNode("type").InnerText;
+				XmlNode objectNode = objectNodes[i];
+				string type = objectNode.SelectSingleNode("type").InnerText;
 
 				if (type == "BOOLEAN")
 				{
-					if (on.SelectSingleNode("value").InnerText == "true")
+					if (objectNode.SelectSingleNode("value").InnerText == "true")
 						sb.Append("\nBl(1);");
 					else
 						sb.Append("\nBl(0);");
@@ -283,14 +283,14 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 
 				sb.AppendFormat("\nOD(t{0},", scTypes.IndexOf(type));
 
-				string xsitype = on.Attributes["xsi:type"].Value;
+				string xsitype = objectNode.Attributes["xsi:type"].Value;
 
 				if( xsitype == "lg:SimpleObject" )
-					FillBodyForSimple(on, sb);
+					FillBodyForSimple(objectNode, sb);
 				else if( xsitype == "lg:ArrayObject" )                            
-					FillBodyForArray(on, sb);
+					FillBodyForArray(objectNode, sb);
 				else if( xsitype == "lg:ClassObject" )
-					FillBodyForClass(on, sb);
+					FillBodyForClass(objectNode, sb);
 
 				sb.Append(");");
 			}
@@ -419,7 +419,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 		/// Returns true if the stack point namespace doesn't belong to System.* or Microsoft.*
 		/// otherwise false
 		/// </summary>
-		private static bool IsGrandStackPoint( XmlNode n ) 
+		private static bool IsUserCodeStackPoint( XmlNode n ) 
 		{
 			string ns = n["namespace"].InnerText + ".";
 			return !( ns.StartsWith("System.") || ns == "." || ns.StartsWith("Microsoft.") );
@@ -430,7 +430,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 		/// </summary>
 		/// <param name="n">Stack point</param>
 		/// <returns>true if the function is interesting, otherwise false</returns>
-		private bool IsGrandFunction( XmlNode n ) 
+		private bool IsInterestingFunction( XmlNode n ) 
 		{
 			// Check whether the given function is interesting or not
 			bool ret = false;
@@ -518,7 +518,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 					XmlNode stackPoint = stackPoints[i];
 					XmlElement style = ( (XmlDocument) d ).CreateElement( "style" );
 					stackPoint.AppendChild( style );
-					bool styleFlag = IsGrandStackPoint(stackPoint);
+					bool styleFlag = IsUserCodeStackPoint(stackPoint);
 					if( styleFlag )
 					{
 						if( !hasHighPoint )
@@ -533,11 +533,11 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 						style.InnerText = "Alarm";
 					else if( stackPoint.NextSibling == null )
 						style.InnerText = "Normal";
-					else if( (i < stackPoints.Count -1) && ( IsGrandStackPoint(stackPoints[i + 1]) ) )
+					else if( (i < stackPoints.Count -1) && ( IsUserCodeStackPoint(stackPoints[i + 1]) ) )
 						style.InnerText = "Normal";
 					else 
 					{
-						styleFlag = IsGrandFunction(stackPoint);
+						styleFlag = IsInterestingFunction(stackPoint);
 						if (styleFlag)
 						{
 							style.InnerText = "Normal";

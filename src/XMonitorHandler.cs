@@ -947,14 +947,14 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 
                 if (objectsNode != null)
                 {
-                    XmlNode tmpnode = objectsNode.SelectSingleNode("object[objectID='" + returnedNode.InnerText + "']/members/variable/objectID");
+                    XmlNode memberIDNode = objectsNode.SelectSingleNode("object[objectID='" + returnedNode.InnerText + "']/members/variable/objectID");
 
-                    if (tmpnode != null)
+                    if (memberIDNode != null)
                     {
                         long identVal;
                         try
                         {
-                            identVal = long.Parse(tmpnode.InnerText);
+                            identVal = long.Parse(memberIDNode.InnerText);
                         }
                         catch
                         {
@@ -963,7 +963,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor
 
                         if (identVal > 100)
                         {
-                            XmlNode userValue = objectsNode.SelectSingleNode("object[objectID='" + tmpnode.InnerText + "']/value");
+                            XmlNode userValue = objectsNode.SelectSingleNode("object[objectID='" + memberIDNode.InnerText + "']/value");
                             if (userValue != null && userValue.InnerText != "<empty>")
                             {
                                 account = userValue.InnerText;

@@ -40,9 +40,9 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.ConsolidationName
 				if (methodName != null && methodName != string.Empty)
 				{
 					string evalResult = String.Empty;
-					string hdRuntime = String.Format(ComPlusChainConsolidation.RuntimeHashTpl, methodName, ChainConsolidation.EVENT_TYPE, evalResult);
-					string hdPermanent = String.Format(ComPlusChainConsolidation.PermanentHashTpl, methodName, ChainConsolidation.EVENT_TYPE);
-					ChainEntryInfo chainEntryInfo = GetChainEntryInfo(hdRuntime, hdPermanent, node, ChainEntryType.remote);
+					string runtimeHashData = String.Format(ComPlusChainConsolidation.RuntimeHashTpl, methodName, ChainConsolidation.EVENT_TYPE, evalResult);
+					string permanentHashData = String.Format(ComPlusChainConsolidation.PermanentHashTpl, methodName, ChainConsolidation.EVENT_TYPE);
+					ChainEntryInfo chainEntryInfo = GetChainEntryInfo(runtimeHashData, permanentHashData, node, ChainEntryType.remote);
 					result.Add(chainEntryInfo);
 				}
 			}
@@ -61,9 +61,9 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.ConsolidationName
 					if (methodNode != null && methodNode.InnerText != string.Empty)
 					{
 						string evalResult = string.Empty;
-						string hdRuntime = String.Format(ComPlusChainConsolidation.RuntimeHashTpl, methodNode.InnerText, ChainConsolidation.EVENT_TYPE, evalResult);
-						string hdPermanent = String.Format(ComPlusChainConsolidation.PermanentHashTpl, methodNode.InnerText, ChainConsolidation.EVENT_TYPE);
-						ChainEntryInfo chainEntryInfo = GetChainEntryInfo(hdRuntime, hdPermanent, lastExceptionPoint.ParentNode.ParentNode, ChainEntryType.remote);
+						string runtimeHashData = String.Format(ComPlusChainConsolidation.RuntimeHashTpl, methodNode.InnerText, ChainConsolidation.EVENT_TYPE, evalResult);
+						string permanentHashData = String.Format(ComPlusChainConsolidation.PermanentHashTpl, methodNode.InnerText, ChainConsolidation.EVENT_TYPE);
+						ChainEntryInfo chainEntryInfo = GetChainEntryInfo(runtimeHashData, permanentHashData, lastExceptionPoint.ParentNode.ParentNode, ChainEntryType.remote);
 						result.Add(chainEntryInfo);
 					}
 				}
@@ -106,9 +106,9 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.ConsolidationName
 					if (methodName != null && methodName != string.Empty)
 					{
 						string evalResult = string.Empty;
-						string hdRuntime = String.Format(ComPlusChainConsolidation.RuntimeHashTpl, methodName, ChainConsolidation.EVENT_TYPE, evalResult);
-						string hdPermanent = String.Format(ComPlusChainConsolidation.PermanentHashTpl, methodName, ChainConsolidation.EVENT_TYPE);
-						ChainEntryInfo chainEntryInfo = GetChainEntryInfo(hdRuntime, hdPermanent, node, ChainEntryType.local);
+						string runtimeHashData = String.Format(ComPlusChainConsolidation.RuntimeHashTpl, methodName, ChainConsolidation.EVENT_TYPE, evalResult);
+						string permanentHashData = String.Format(ComPlusChainConsolidation.PermanentHashTpl, methodName, ChainConsolidation.EVENT_TYPE);
+						ChainEntryInfo chainEntryInfo = GetChainEntryInfo(runtimeHashData, permanentHashData, node, ChainEntryType.local);
 						result.Add(chainEntryInfo);
 					}
 				}
@@ -130,10 +130,10 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.ConsolidationName
 			return methodName;
 		}
 
-		private static ChainEntryInfo GetChainEntryInfo(string hdRuntime, string hdPermanent, XmlNode eventNode, ChainEntryType entryType)
+		private static ChainEntryInfo GetChainEntryInfo(string runtimeHashData, string permanentHashData, XmlNode eventNode, ChainEntryType entryType)
 		{
 			ChainEntryInfo chainEntryInfo = new ChainEntryInfo();
-			chainEntryInfo.hashCode = RemotingChainConsolidation.GetHash(hdRuntime);
+			chainEntryInfo.hashCode = RemotingChainConsolidation.GetHash(runtimeHashData);
 			chainEntryInfo.chainEntryType = entryType;
 			
 			XmlNode entryIDNode = eventNode.SelectSingleNode("entryID");
@@ -143,7 +143,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.ConsolidationName
 			chainEntryInfo.chainProperties.Add("duration", 0);
 			chainEntryInfo.chainProperties.Add("entryOffset", 0);
 
-			string hashCodePermanent = RemotingChainConsolidation.GetHash(hdPermanent);
+			string hashCodePermanent = RemotingChainConsolidation.GetHash(permanentHashData);
 			chainEntryInfo.chainProperties.Add("hashCodePermanent", hashCodePermanent);
 
 			chainEntryInfo.entryData = "COM+ XMonitor";

@@ -119,15 +119,7 @@ namespace Beltarex.Intercept.SEManager.CustomHandlers.XMonitor.ConsolidationName
 
 		private static string ExtractMethodName(DataRetrieval.DataRetrieval retrieval, FunctionNodeTemplate method)
 		{
-			string methodName = null;
-			
-			string methodNameValue = retrieval.GetParameterValue(method, "reqMsg.methodName");
-			if (methodNameValue != null)
-			{
-				methodName = methodNameValue;
-			}
-			
-			return methodName;
+			return retrieval.GetParameterValue(method, "reqMsg.methodName");
 		}
 
 		private static ChainEntryInfo GetChainEntryInfo(string runtimeHashData, string permanentHashData, XmlNode eventNode, ChainEntryType entryType)
